@@ -88,7 +88,7 @@ namespace Sellevan.Dashboard.Engine.Energy
             return rows;
         }
 
-        public static string Line(IEnumerable<string> fields)
+        public static string Line(params string[] fields)
         {
             return string.Join(",", fields.Select(Field));
         }
