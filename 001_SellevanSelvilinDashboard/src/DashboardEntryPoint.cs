@@ -1,9 +1,9 @@
+using Crestron.DeviceDrivers.EntityModel;
+using Crestron.DeviceDrivers.SDK;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+
 namespace Sellevan.Selvilin.Dashboard
 {
-    using Crestron.DeviceDrivers.EntityModel;
-    using Crestron.DeviceDrivers.SDK;
-    using Crestron.DeviceDrivers.SDK.EntityModel;
-
     /// <summary>
     /// Represents the driver entry point.
     /// </summary>
