@@ -41,7 +41,7 @@ namespace Sellevan.Selvilin.Dashboard.Cws
         /// <summary>
         /// What the browsers on the LAN are being redirected and QR-coded to right now.
         /// </summary>
-        private FixedAddressState _state = FixedAddressState.Off;
+        private FixedAddressState _state = FixedAddressState.NotBound;
 
         private string _detail;
 
@@ -94,7 +94,7 @@ namespace Sellevan.Selvilin.Dashboard.Cws
             {
                 // A failure here leaves no timer. SetState drops the verdict if Release has
                 // already run.
-                SetState(FixedAddressState.Abandoned, "Binding cws/" + FixedPath + " failed: " + exception.GetBaseException().Message);
+                SetState(FixedAddressState.Failed, "Binding cws/" + FixedPath + " failed: " + exception.GetBaseException().Message);
             }
         }
 
@@ -120,7 +120,7 @@ namespace Sellevan.Selvilin.Dashboard.Cws
                 _timer = null;
                 // Set directly rather than through SetState, so no log line or change callback
                 // runs during teardown.
-                _state = FixedAddressState.Off;
+                _state = FixedAddressState.NotBound;
                 _detail = null;
             }
 
@@ -209,7 +209,7 @@ namespace Sellevan.Selvilin.Dashboard.Cws
 
                 // Only an Abandoned address is rebound. Any other state keeps its controller and
                 // is only checked again.
-                if (state == FixedAddressState.Abandoned)
+                if (state == FixedAddressState.Failed)
                 {
                     CwsController stale;
                     lock (_gate)
@@ -392,7 +392,7 @@ namespace Sellevan.Selvilin.Dashboard.Cws
             {
                 Log(LogEventLevel.Warning, "Fixed address cws/{Path} is bound but unverified: {Detail} Links use it.", FixedPath, detail);
             }
-            else if (state == FixedAddressState.Abandoned)
+            else if (state == FixedAddressState.Failed)
             {
                 Log(LogEventLevel.Warning, "Fixed address cws/{Path} is NOT serving this instance: {Detail} Links and QR codes fall back to this instance's own path; retrying every {Minutes} min.", FixedPath, detail, (int)FixedAddress.RecheckInterval.TotalMinutes);
             }

@@ -36,7 +36,7 @@ namespace Sellevan.Dashboard.Engine.Contract
         public string Id { get; set; }
         public string Title { get; set; }
 
-        /// <summary>Pass, Fail, Warn or Unknown</summary>
+        /// <summary>Pass, Warn, Fail or Skipped (TroubleshootOutcome)</summary>
         public string Outcome { get; set; }
 
         public string Detail { get; set; }

@@ -10,5 +10,7 @@ namespace Sellevan.Dashboard.Engine.Troubleshooting
         Bound = 2,
         Unverified = 3,
         Failed = 4,
+        /// <summary>The check answered with this instance's own token.</summary>
+        Self = 5,
     }
 }
