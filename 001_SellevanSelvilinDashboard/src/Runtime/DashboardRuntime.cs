@@ -6,13 +6,11 @@ using System.Linq;
 using Sellevan.Selvilin.Dashboard.Data;
 using Sellevan.Selvilin.Dashboard.House;
 using Sellevan.Selvilin.Dashboard.Monitoring;
-using Sellevan.Selvilin.Dashboard.Ui;
 using Sellevan.Dashboard.Engine;
 using Sellevan.Dashboard.Engine.Alerts;
 using Sellevan.Dashboard.Engine.Contract;
 using Sellevan.Dashboard.Engine.Energy;
 using Sellevan.Dashboard.Engine.Polling;
-using Sellevan.Dashboard.Engine.Rooms;
 using Sellevan.Dashboard.Engine.Settings;
 using Sellevan.Dashboard.Engine.State;
 using Sellevan.Dashboard.Engine.SystemMonitoring;
@@ -53,7 +51,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 		private readonly Action<string, string> _recordEvent;
 		private readonly Action<HouseSummary, bool> _summaryChanged;
 
-		private readonly HouseStateStore _house = new HouseStateStore();
+		private readonly HouseStateStore _house = new HouseStateStore(() => DateTime.UtcNow);
 		private readonly ConsoleRunner _console = new ConsoleRunner();
 		private AlertEngine _alerts = new AlertEngine(null, 500);
 		// Replaced as a whole, never mutated.
