@@ -2,7 +2,10 @@
 // driver before loading it - the Web API token file, the Web API itself served from a house
 // file, and the console's replies.
 using System;
+using System.Collections.Generic;
+using Crestron.DeviceDrivers.SDK;
 using Crestron.SimplSharp;
+using Sellevan.Selvilin.Dashboard;
 using Pyng.Library.Token;
 using Pyng.Library.Transport;
 
@@ -22,6 +25,15 @@ namespace CrestronHome
             _api = new HouseWebApi(apiPath, houseFile, token);
             Environment.SetEnvironmentVariable(HttpClientPyngTransport.BaseAddressVariable, _api.BaseAddress);
             Environment.SetEnvironmentVariable(CrestronConsole.RepliesFolderVariable, consoleFolder);
+        }
+
+        /// <summary>Loads the dashboard driver as the processor does: creates it, configures it, starts it.</summary>
+        public DriverController Load(string controllerId, string licenceKey)
+        {
+            DriverController driver = new DashboardEntryPoint().CreateDriverControllerInstance(new DriverControllerCreationArgs(controllerId));
+            driver.Configure(new Dictionary<string, string> { { DashboardEntity.LicenceKeySetting, licenceKey } });
+            driver.Initialize();
+            return driver;
         }
 
         public void Dispose()

@@ -89,7 +89,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
         /// budget (at least <see cref="FlushNeeds"/> is kept for it), then closes the store and the
         /// transport. A loop still running at its deadline is left to finish alone.
         /// </summary>
-        private void Dispose(Func<TimeSpan> remaining)
+        internal void Dispose(Func<TimeSpan> remaining)
         {
             lock (_gate)
             {
