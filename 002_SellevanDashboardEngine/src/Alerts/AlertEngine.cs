@@ -33,7 +33,8 @@ namespace Sellevan.Dashboard.Engine.Alerts
         private readonly int _historyCap;
         private readonly List<Alert> _history = new List<Alert>();
         private readonly Dictionary<string, Tracked> _tracked = new Dictionary<string, Tracked>(StringComparer.Ordinal);
-        private readonly Dictionary<string, DateTime> _since = new Dictionary<string, DateTime>(StringComparer.Ordinal);
+        /// <summary>Since when each Minutes-rule state has held; rebuilt every house tick, so a device that is gone is forgotten.</summary>
+        private Dictionary<string, DateTime> _since = new Dictionary<string, DateTime>(StringComparer.Ordinal);
         private readonly List<KeyValuePair<DateTime, int>> _errorCounts = new List<KeyValuePair<DateTime, int>>();
         private AlertSettings _settings = AlertSettingsPolicy.Defaults();
         private long? _lastUptime;
@@ -203,6 +204,8 @@ namespace Sellevan.Dashboard.Engine.Alerts
         {
             var rooms = (house.Rooms ?? new List<Room>()).Where(r => r != null).GroupBy(r => r.Id).ToDictionary(g => g.Key, g => g.First().Name);
             Func<int, string> room = id => { string name; return rooms.TryGetValue(id, out name) ? name : null; };
+            var previous = _since;
+            _since = new Dictionary<string, DateTime>(StringComparer.Ordinal);
             judged.UnionWith(new[] { AlertRuleIds.DoorOpenTooLong, AlertRuleIds.LockUnlockedTooLong, AlertRuleIds.SecurityAlarm,
                 AlertRuleIds.SecurityFire, AlertRuleIds.DeviceOffline, AlertRuleIds.BatteryLow });
 
@@ -210,7 +213,7 @@ namespace Sellevan.Dashboard.Engine.Alerts
             {
                 if (door == null) continue;
                 string where = AlertText.NameInRoom(door.Name, room(door.RoomId));
-                Lasting(holding, AlertRuleIds.DoorOpenTooLong, EntityKinds.DoorSensor, door.Id, door.Name, room(door.RoomId), door.Open == true,
+                Lasting(holding, previous, AlertRuleIds.DoorOpenTooLong, EntityKinds.DoorSensor, door.Id, door.Name, room(door.RoomId), door.Open == true,
                     span => where + " has been open for " + AlertText.Duration(span) + ".", now);
                 if (door.BatteryLow == true)
                     Hold(holding, AlertRuleIds.BatteryLow, EntityKinds.DoorSensor, door.Id, door.Name, room(door.RoomId), where + " reports a low battery.", now);
@@ -220,7 +223,7 @@ namespace Sellevan.Dashboard.Engine.Alerts
             {
                 if (doorLock == null) continue;
                 string where = AlertText.NameInRoom(doorLock.Name, room(doorLock.RoomId));
-                Lasting(holding, AlertRuleIds.LockUnlockedTooLong, EntityKinds.DoorLock, doorLock.Id, doorLock.Name, room(doorLock.RoomId), doorLock.Locked == false,
+                Lasting(holding, previous, AlertRuleIds.LockUnlockedTooLong, EntityKinds.DoorLock, doorLock.Id, doorLock.Name, room(doorLock.RoomId), doorLock.Locked == false,
                     span => where + " has been unlocked for " + AlertText.Duration(span) + ".", now);
             }
 
@@ -246,7 +249,7 @@ namespace Sellevan.Dashboard.Engine.Alerts
             foreach (var device in devices)
             {
                 string where = AlertText.NameInRoom(device.Item3, room(device.Item4));
-                Lasting(holding, AlertRuleIds.DeviceOffline, device.Item1, device.Item2, device.Item3, room(device.Item4), device.Item5 == false,
+                Lasting(holding, previous, AlertRuleIds.DeviceOffline, device.Item1, device.Item2, device.Item3, room(device.Item4), device.Item5 == false,
                     span => where + " has been offline for " + AlertText.Duration(span) + ".", now);
             }
         }
@@ -287,13 +290,14 @@ namespace Sellevan.Dashboard.Engine.Alerts
         }
 
         /// <summary>A Minutes rule: holds once its state has lasted the threshold; once raised, for as long as the state lasts.</summary>
-        private void Lasting(Dictionary<string, Alert> holding, string ruleId, string kind, int id, string name, string roomName,
+        private void Lasting(Dictionary<string, Alert> holding, Dictionary<string, DateTime> previous, string ruleId, string kind, int id, string name, string roomName,
             bool state, Func<TimeSpan, string> detail, DateTime now)
         {
             string alertId = AlertIds.ForEntity(ruleId, kind, id);
-            if (!state) { _since.Remove(alertId); return; }
+            if (!state) return;
             DateTime since;
-            if (!_since.TryGetValue(alertId, out since)) { since = now; _since[alertId] = now; }
+            if (!previous.TryGetValue(alertId, out since)) since = now;
+            _since[alertId] = since;
 
             var minutes = Threshold(ruleId);
             if (minutes.HasValue && (now - since >= TimeSpan.FromMinutes(minutes.Value) || _tracked.ContainsKey(alertId)))

@@ -142,7 +142,6 @@ namespace Sellevan.Dashboard.Engine.Settings
             if (!ids.Add(dashboard.Id)) return "The dashboard id '" + dashboard.Id + "' appears more than once.";
             if (!string.IsNullOrEmpty(dashboard.Style) && !DashboardStyleIds.All.Contains(dashboard.Style))
                 return "'" + name + "': unknown style '" + dashboard.Style + "'.";
-            if (dashboard.RoomIds == null) dashboard.RoomIds = new List<int>();
             if (dashboard.Cards == null) return "'" + name + "' has no Cards list.";
             if (dashboard.Cards.Count > MaxCards) return "'" + name + "' has more than " + MaxCards + " cards.";
 
@@ -156,10 +155,8 @@ namespace Sellevan.Dashboard.Engine.Settings
                 if (card == null) return "'" + name + "' has an empty card.";
                 if (string.IsNullOrEmpty(card.CardId) || !cardIds.Add(card.CardId)) return "'" + name + "': every card needs an id of its own.";
                 if (!CardTypes.All.Contains(card.Type)) return "'" + name + "': unknown card type '" + card.Type + "'.";
-                if (card.Options == null) card.Options = new Dictionary<string, object>();
-                if (card.Options.Values.Any(v => !IsScalar(v))) return "'" + name + "': card '" + card.CardId + "' has an option that is not text, a number or true/false.";
-                if (card.Layout == null) card.Layout = new CardLayout();
-                if (!Fits(card.Layout.Phone) || !Fits(card.Layout.Tablet) || !Fits(card.Layout.Desktop))
+                if (card.Options != null && card.Options.Values.Any(v => !IsScalar(v))) return "'" + name + "': card '" + card.CardId + "' has an option that is not text, a number or true/false.";
+                if (card.Layout != null && (!Fits(card.Layout.Phone) || !Fits(card.Layout.Tablet) || !Fits(card.Layout.Desktop)))
                     return "'" + name + "': card '" + card.CardId + "' does not fit the " + GridColumns + "-column grid.";
             }
             return null;
