@@ -46,6 +46,7 @@ namespace Sellevan.Selvilin.Dashboard
         private bool _licenceChecked;
         private bool _initialized;
         private string _tileText;
+        private TileSettings _tilePlacement;
 
         public DashboardEntity(DriverControllerCreationArgs args, DriverImplementationResources resources)
             : base(args.ControllerId)
@@ -157,12 +158,13 @@ namespace Sellevan.Selvilin.Dashboard
             string text = !apiReachable ? "House unreachable"
                 : summary.ActiveAlerts > 0 ? summary.ActiveAlerts + (summary.ActiveAlerts == 1 ? " alert" : " alerts")
                 : summary.LightsOn + " of " + summary.LightsTotal + " lights on";
+            TileSettings tile = _runtime.TilePlacement;
             lock (_gate)
             {
-                if (text == _tileText) { return; }
+                if (text == _tileText && tile.ShowOnHomePage == _tilePlacement.ShowOnHomePage && tile.ShowOnRoomPage == _tilePlacement.ShowOnRoomPage) { return; }
                 _tileText = text;
+                _tilePlacement = tile;
             }
-            TileSettings tile = _runtime.TilePlacement;
             SetTileStatus(tile.ShowOnHomePage, tile.ShowOnRoomPage, text);
         }
 
@@ -170,6 +172,7 @@ namespace Sellevan.Selvilin.Dashboard
 
         public DriverStatus GetStatus()
         {
+            FixedAddressState fixedState = _fixedAddress.State;
             DriverStatus status = new DriverStatus
             {
                 DriverVersion = DriverVersion,
@@ -177,7 +180,7 @@ namespace Sellevan.Selvilin.Dashboard
                 LicenceMessage = _licence.IsLicensed ? "Licensed." : _licence.FailureReason,
                 IsPrimaryInstance = IsPrimaryInstance,
                 NotPrimaryMessage = NotPrimaryMessage,
-                DashboardUrl = "/cws/" + (_fixedAddress.State == FixedAddressState.Self ? "sellevan-dashboard" : ControllerId) + "/",
+                DashboardUrl = "/cws/" + (fixedState == FixedAddressState.Self || fixedState == FixedAddressState.Unverified ? "sellevan-dashboard" : ControllerId) + "/",
             };
             _runtime.FillStatus(status);
             return status;

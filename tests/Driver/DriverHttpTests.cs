@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Crestron.DeviceDrivers.SDK;
 using Newtonsoft.Json.Linq;
@@ -101,7 +102,15 @@ namespace Dashboard.Tests.Driver
         public void SettingsAndLogoAreSavedReadAndSurviveARestart()
         {
             Http api = Loaded();
-            Assert.True(api.Post("settings", new { Appearance = new { HomeStyle = "glance" }, Energy = new { TariffPerKwh = 0.3, Currency = "EUR" } }).Success);
+            StringWriter console = new StringWriter();
+            TextWriter original = Console.Out, synced = TextWriter.Synchronized(console);
+            Console.SetOut(synced);
+            try
+            {
+                Assert.True(api.Post("settings", new { Appearance = new { HomeStyle = "glance" }, Energy = new { TariffPerKwh = 0.3, Currency = "EUR" }, Tile = new { ShowOnHomePage = false, ShowOnRoomPage = true } }).Success);
+                Wait.For(() => { lock (synced) { return console.ToString().Contains(_id + " tile room: "); } }, "the tile on the room page alone");
+            }
+            finally { Console.SetOut(original); }
             Assert.False(api.Post("settings", new { Energy = new { Currency = "euro" } }).Success);
             Assert.True(api.Post("branding/logo", new { MimeType = "image/png", DataBase64 = Png }).Success);
             Assert.False(api.Post("branding/logo", new { MimeType = "image/png", DataBase64 = "aGVsbG8=" }).Success);

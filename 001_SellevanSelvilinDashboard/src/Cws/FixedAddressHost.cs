@@ -207,7 +207,7 @@ namespace Sellevan.Selvilin.Dashboard.Cws
                     state = _state;
                 }
 
-                // Only an Abandoned address is rebound. Any other state keeps its controller and
+                // Only a Failed address is rebound. Any other state keeps its controller and
                 // is only checked again.
                 if (state == FixedAddressState.Failed)
                 {
@@ -383,7 +383,7 @@ namespace Sellevan.Selvilin.Dashboard.Cws
                 return;
             }
 
-            // Bound and Off are not logged here.
+            // Bound and NotBound are not logged here.
             if (state == FixedAddressState.Self)
             {
                 Log(LogEventLevel.Info, "Fixed address cws/{Path} is serving this instance: {Detail}", FixedPath, detail);

@@ -17,7 +17,7 @@ namespace Sellevan.Dashboard.Engine.Troubleshooting
     /// </summary>
     public static class FixedAddress
     {
-        /// <summary>How often the fixed address is checked again, and an abandoned one retried.</summary>
+        /// <summary>How often the fixed address is checked again, and a failed one retried.</summary>
         public static readonly TimeSpan RecheckInterval = TimeSpan.FromMinutes(5);
 
         /// <param name="status">The HTTP status of the check, null when nothing answered.</param>
