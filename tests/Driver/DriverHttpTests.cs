@@ -186,6 +186,10 @@ namespace Dashboard.Tests.Driver
                 _driver.Dispose();
                 _driver = null;
                 Assert.True(other.Get("snapshot").Success);
+                // The second's own bind of the fixed address failed while the first held it; its
+                // periodic retry takes the address over.
+                Wait.For(() => { try { return new Http("sellevan-dashboard/api").Get("status").Success; } catch { return false; } }, "the fixed address to pass to the second instance", 330);
+                Assert.Equal("/cws/sellevan-dashboard/", (string)other.Get("status").Data["DashboardUrl"]);
             }
             finally { second.Dispose(); }
         }

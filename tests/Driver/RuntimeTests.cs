@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using Newtonsoft.Json;
 using Sellevan.Dashboard.Engine.Contract;
 using Sellevan.Selvilin.Dashboard.Runtime;
@@ -61,6 +62,41 @@ namespace Dashboard.Tests.Driver
                     Assert.True(second.GetDashboards().PinSet);
                     Assert.False(second.CheckDashboardsPin("{\"Pin\":\"1111\"}").Ok);
                     Assert.True(second.CheckDashboardsPin("{\"Pin\":\"2468\"}").Ok);
+                }
+            }
+        }
+
+        [Fact]
+        public void DashboardsAndSettingsSavedAtOnceBothStay()
+        {
+            using (new Rig())
+            {
+                long version;
+                using (DashboardRuntime runtime = Started())
+                {
+                    Polled(runtime);
+                    for (int round = 0; round < 30; round++)
+                    {
+                        DashboardsResponse current = runtime.GetDashboards();
+                        string dashboards = JsonConvert.SerializeObject(current);
+                        string settings = "{\"Appearance\":{\"HomeStyle\":\"" + (round % 2 == 0 ? "glance" : "ambient") + "\"}}";
+                        Barrier together = new Barrier(2);
+                        ActionResult saved = null;
+                        Thread other = new Thread(() => { together.SignalAndWait(); saved = runtime.SaveDashboards(dashboards); });
+                        other.Start();
+                        together.SignalAndWait();
+                        Assert.True(runtime.SaveDashboardSettings(settings).Ok);
+                        other.Join();
+                        Assert.True(saved.Ok, saved.Message);
+                        Assert.Equal(current.Version + 1, runtime.GetDashboards().Version);
+                    }
+                    version = runtime.GetDashboards().Version;
+                }
+
+                using (DashboardRuntime again = Started())
+                {
+                    Assert.Equal(version, again.GetDashboards().Version);
+                    Assert.Equal("ambient", again.GetDashboardSettings().Appearance.HomeStyle);
                 }
             }
         }

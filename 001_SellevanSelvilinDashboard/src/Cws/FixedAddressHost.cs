@@ -76,25 +76,25 @@ namespace Sellevan.Selvilin.Dashboard.Cws
                 // Runs on the caller's thread, so the first verdict is set before any timer
                 // exists.
                 BindAndCheck();
-
-                lock (_gate)
-                {
-                    // Release may have run during BindAndCheck. A timer created after it would
-                    // never be disposed. The null test keeps a repeated Bind from making a second
-                    // timer.
-                    if (!_released && _timer == null)
-                    {
-                        // The first tick comes one interval after binding, then once every
-                        // interval.
-                        _timer = new Timer(delegate { Recheck(); }, null, FixedAddress.RecheckInterval, FixedAddress.RecheckInterval);
-                    }
-                }
             }
             catch (Exception exception)
             {
-                // A failure here leaves no timer. SetState drops the verdict if Release has
-                // already run.
+                // A failure here still gets the timer below, whose tick rebinds a Failed address.
+                // SetState drops the verdict if Release has already run.
                 SetState(FixedAddressState.Failed, "Binding cws/" + FixedPath + " failed: " + exception.GetBaseException().Message);
+            }
+
+            lock (_gate)
+            {
+                // Release may have run during BindAndCheck. A timer created after it would
+                // never be disposed. The null test keeps a repeated Bind from making a second
+                // timer.
+                if (!_released && _timer == null)
+                {
+                    // The first tick comes one interval after binding, then once every
+                    // interval.
+                    _timer = new Timer(delegate { Recheck(); }, null, FixedAddress.RecheckInterval, FixedAddress.RecheckInterval);
+                }
             }
         }
 

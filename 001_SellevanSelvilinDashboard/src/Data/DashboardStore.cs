@@ -1103,11 +1103,12 @@ namespace Sellevan.Selvilin.Dashboard.Data
 			});
 		}
 
-		/// <summary>The retention job for the energy tables. Returns the rows deleted.</summary>
+		/// <summary>The retention job for the energy tables. Returns the rows deleted, 0 when the
+		/// transaction was rolled back.</summary>
 		public int DeleteExpiredEnergy(DateTime nowUtc)
 		{
 			int deleted = 0;
-			Write("apply energy retention", (cnn, transaction) =>
+			bool committed = Write("apply energy retention", (cnn, transaction) =>
 			{
 				// Each table has its own retention window. energy_daily is not touched here.
 				deleted += Sql.Execute(cnn, transaction, "DELETE FROM energy_levels WHERE utc < @cutoff",
@@ -1122,7 +1123,7 @@ namespace Sellevan.Selvilin.Dashboard.Data
 				deleted += Sql.Execute(cnn, transaction, "DELETE FROM recording_sessions WHERE end_utc < @cutoff",
 					Sql.Args("@cutoff", UnixSeconds(nowUtc - EnergyRetention.Sessions)));
 			});
-			return deleted;
+			return committed ? deleted : 0;
 		}
 
 		private List<T> Read<T>(string what, string sql, DateTime fromUtc, DateTime toUtc, Func<IDataRecord, T> map)

@@ -11,7 +11,7 @@ namespace Sellevan.Selvilin.Dashboard.Licensing
         private static readonly System.Text.RegularExpressions.Regex TemplateToken =
             new System.Text.RegularExpressions.Regex(@"\{[^{}]+\}", System.Text.RegularExpressions.RegexOptions.Compiled);
 
-        public LogEventLevel LogLevel { get; set; }
+        public LogEventLevel LogLevel { get; set; } = LogEventLevel.Info;
 
         /// <summary>
         /// The context is dropped. Every logger shares one prefix and the console.
@@ -23,7 +23,7 @@ namespace Sellevan.Selvilin.Dashboard.Licensing
         {
             // Relies on LogEventLevel's numeric order, with more severe levels having higher
             // values.
-            return (int)level >= (int)LogEventLevel.Info;
+            return (int)level >= (int)LogLevel;
         }
 
         public object GetUnderlyingLogger() { return null; }

@@ -146,10 +146,11 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
             catch { }
         }
 
-        /// <summary>Stops the loop, waiting up to two seconds for it to finish.</summary>
+        /// <summary>Stops the loop, waiting up to two seconds for it to finish, then releases the
+        /// wait handle once no thread can still wait on it.</summary>
         public void Dispose()
         {
-            Stop(TimeSpan.FromSeconds(2));
+            if (Stop(TimeSpan.FromSeconds(2)) && _thread != Thread.CurrentThread) _stop.Dispose();
         }
     }
 }

@@ -255,13 +255,18 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 			// The dashboards list is kept as it is; this save changes the rest.
 			DashboardSettings settings = DashboardSettingsPolicy.Merge(incoming);
 			// The dashboards list is taken from the current settings, not from the request. A
-			// dashboard list sent here is ignored.
-			lock (_gate) { settings = DashboardSettingsPolicy.WithDashboards(settings, _dashboardSettings.Dashboards); }
-			bool stored = _store.SaveSetting("dashboard-settings",
-				JsonConvert.SerializeObject(settings), DateTime.UtcNow);
-			// Applied in memory even when the database save failed. The reply below says they will
-			// not survive a restart.
-			lock (_gate) { _dashboardSettings = settings; }
+			// dashboard list sent here is ignored. Taken, stored and applied under one hold of the
+			// gate, so a dashboards save cannot land in between and be overwritten.
+			bool stored;
+			lock (_gate)
+			{
+				settings = DashboardSettingsPolicy.WithDashboards(settings, _dashboardSettings.Dashboards);
+				stored = _store.SaveSetting("dashboard-settings",
+					JsonConvert.SerializeObject(settings), DateTime.UtcNow);
+				// Applied in memory even when the database save failed. The reply below says they will
+				// not survive a restart.
+				_dashboardSettings = settings;
+			}
 
 			// The energy section is part of this document: apply it now.
 			EnergyService energy = _energy;   // the timer may cut it loose between read and call
@@ -755,6 +760,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 			DashboardsSaveResult validated;
 			DashboardsDocument applied;
 			DashboardSettings settings;
+			bool stored;
 			lock (_gate)
 			{
 				// Validation and replacement happen under one hold of the gate, so two saves
@@ -764,10 +770,10 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 				_dashboardSettings = DashboardSettingsPolicy.WithDashboards(_dashboardSettings, validated.Document);
 				settings = _dashboardSettings;
 				applied = validated.Document;
+				// Stored under the same hold, so an older document never overwrites a newer one.
+				// The in-memory change stands whether or not this store succeeds.
+				stored = PersistSettings(settings, now);
 			}
-
-			// The in-memory change stands whether or not this store succeeds.
-			bool stored = PersistSettings(settings, now);
 			Record("Dashboards saved (" + applied.Dashboards.Count + " saved, version " + applied.Version + ")", null);
 
 			if (!stored)
@@ -889,9 +895,9 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 				_dashboardSettings = DashboardSettingsPolicy.WithDashboards(_dashboardSettings, generated);
 				_dashboardsChecked = true;
 				settings = _dashboardSettings;
+				PersistSettings(settings, DateTime.UtcNow);
 			}
 
-			PersistSettings(settings, DateTime.UtcNow);
 			Record("Dashboards generated from the house (" + generated.Dashboards.Count + " saved)", null);
 			return generated;
 		}
@@ -944,11 +950,10 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 
 				_dashboardSettings = DashboardSettingsPolicy.WithDashboards(_dashboardSettings, repair.Document);
 				settings = _dashboardSettings;
+				// The result is not checked. On a failed store, the repaired document stays in memory
+				// for this run only.
+				PersistSettings(settings, DateTime.UtcNow);
 			}
-
-			// The result is not checked. On a failed store, the repaired document stays in memory
-			// for this run only.
-			PersistSettings(settings, DateTime.UtcNow);
 
 			string message = "Removed " + string.Join(", ", repair.Removed.ToArray())
 				+ ": Crestron Home's hidden room is shown as part of Whole House.";

@@ -110,9 +110,8 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
                     output = _recorder.Observe(nowUtc, house, apiReachable);
                 }
 
-                // Database writes happen after the gate is released, so a slow store never holds
-                // up other threads waiting on it. `SaveCatalogue` takes the gate again only to
-                // serialise.
+                // The gate is released before anything is handed to the store. `SaveCatalogue`
+                // takes it again to serialise and write, so copies reach the store in order.
                 if (changed) SaveCatalogue();
                 if (!output.IsEmpty) _store.EnqueueEnergy(output, null);
             }
@@ -445,10 +444,11 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
             lock (_gate)
             {
                 json = JsonConvert.SerializeObject(_catalogue.Document);
+                // Written under the gate too, so an older copy never overwrites a newer one. The
+                // write time is the wall clock at saving, not the poll's `nowUtc`. The store's
+                // result is what callers use to warn about non-persistence.
+                return _store.SaveSetting(LoadsKey, json, DateTime.UtcNow);
             }
-            // The write time is the wall clock at saving, not the poll's `nowUtc`. The store's
-            // result is what callers use to warn about non-persistence.
-            return _store.SaveSetting(LoadsKey, json, DateTime.UtcNow);
         }
 
         private void Info(string message)
