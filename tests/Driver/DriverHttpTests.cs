@@ -154,10 +154,13 @@ namespace Dashboard.Tests.Driver
             Http api = Loaded();
             Wait.For(() => ((JArray)api.Get("energy/loads").Data["Loads"]).Count == 3, "the load table");
             Assert.True(api.Post("energy/loads", new { Loads = new[] { new { LoadId = 10, Watts = 60, LoadType = "LED", Included = true } } }).Success);
+            Assert.False(api.Post("energy/loads", new { Remaps = new[] { new { OrphanLoadId = 10, CandidateLoadId = 11 }, new { OrphanLoadId = 11, CandidateLoadId = 10 } } }).Success);
+            Assert.Equal(3, ((JArray)api.Get("energy/loads").Data["Loads"]).Count);
             Assert.Contains("10,Kitchen,Pendant", (string)api.Get("energy/loads/export").Data["Csv"]);
             JToken imported = api.Post("energy/loads/import", new { Csv = "LoadId,Watts\r\n11,40\r\n999,10\r\n" }).Data;
             Assert.Equal(1, (int)imported["Applied"]);
             Assert.Single((JArray)imported["Unmatched"]);
+            Assert.Single((JArray)api.Post("energy/loads/import", new { Csv = "LoadId,Watts\r\n\"\"" }).Data["Unmatched"]);
 
             Assert.True(api.Get("energy/summary?range=week&rooms=1").Success);
             Assert.Equal(400, api.Get("energy/summary?range=decade").Status);

@@ -33,6 +33,7 @@ namespace Dashboard.Tests.Engine
             DashboardsDocument document = DashboardGenerator.Generate(House());
             Assert.Equal(new[] { "home", "installer", "kitchen" }, document.Dashboards.Select(d => d.Id));
             Assert.Equal("home", document.HomeDashboardId);
+            Assert.Empty(document.RetiredIds);
             SavedDashboard kitchen = document.Dashboards[2];
             Assert.Equal(new[] { "summary", "room", "lights", "climate" }, kitchen.Cards.Select(c => c.Type));
             Assert.Equal(new CardBox(0, 0, 12, 2).W, kitchen.Cards[0].Layout.Desktop.W);

@@ -71,8 +71,8 @@ namespace Sellevan.Dashboard.Engine.Energy
                     case '\n':
                         row.Add(Finish(field, wasQuoted));
                         field.Clear();
+                        AddRow(rows, row, wasQuoted);
                         wasQuoted = false;
-                        AddRow(rows, row);
                         row = new List<string>();
                         continue;
                 }
@@ -83,7 +83,7 @@ namespace Sellevan.Dashboard.Engine.Energy
             if (field.Length > 0 || wasQuoted || row.Count > 0)
             {
                 row.Add(Finish(field, wasQuoted));
-                AddRow(rows, row);
+                AddRow(rows, row, wasQuoted);
             }
             return rows;
         }
@@ -96,7 +96,9 @@ namespace Sellevan.Dashboard.Engine.Energy
         public static string Guard(string text)
         {
             if (string.IsNullOrEmpty(text)) return text;
-            char first = text[0];
+            // Apostrophes already in front are looked past, so '=x is guarded again and comes back
+            // from Unguard as it was.
+            char first = text.TrimStart('\'').FirstOrDefault();
             // A leading apostrophe keeps these values from being read as formulas; '-' is not in
             // this list, so negative numbers pass through unchanged.
             if (first == '=' || first == '+' || first == '@'
@@ -113,7 +115,7 @@ namespace Sellevan.Dashboard.Engine.Energy
             // apostrophe.
             if (text != null && text.Length > 1 && text[0] == '\'')
             {
-                char second = text[1];
+                char second = text.TrimStart('\'').FirstOrDefault();
                 if (second == '=' || second == '+' || second == '@'
                     || second == '\t' || second == '\r')
                 {
@@ -140,10 +142,10 @@ namespace Sellevan.Dashboard.Engine.Energy
             return quoted ? value : value.Trim();
         }
 
-        private static void AddRow(List<List<string>> rows, List<string> row)
+        private static void AddRow(List<List<string>> rows, List<string> row, bool lastQuoted)
         {
-            // A row holding one empty field is a blank line and is skipped.
-            if (row.Count == 1 && row[0].Length == 0) return;
+            // A row holding one empty unquoted field is a blank line and is skipped.
+            if (row.Count == 1 && row[0].Length == 0 && !lastQuoted) return;
             rows.Add(row);
         }
     }

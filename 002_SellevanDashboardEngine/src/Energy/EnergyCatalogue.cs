@@ -212,14 +212,21 @@ namespace Sellevan.Dashboard.Engine.Energy {
                 string problem = CheckWatts(setting.Watts) ?? CheckLoadType(setting.LoadType);
                 if (problem != null) return ActionResult.Failure(Label(load) + ": " + problem);
             }
+            var orphans = new HashSet<int>();
+            var candidates = new HashSet<int>();
             foreach (EnergyRemap remap in remaps) {
                 if (remap == null) return ActionResult.Failure("A remap is empty.");
                 LoadRecord orphan = Find(remap.OrphanLoadId);
                 LoadRecord candidate = Find(remap.CandidateLoadId);
                 // A remap is accepted only between two distinct known loads, neither of them
-                // already remapped.
+                // already remapped, nor remapped earlier in this save; an orphan is remapped once
+                // and is no other remap's candidate.
                 if (orphan != null && candidate != null && !orphan.RemappedTo.HasValue && !candidate.RemappedTo.HasValue &&
-                    remap.OrphanLoadId != remap.CandidateLoadId) continue;
+                    remap.OrphanLoadId != remap.CandidateLoadId && !candidates.Contains(remap.OrphanLoadId) &&
+                    !orphans.Contains(remap.CandidateLoadId) && orphans.Add(remap.OrphanLoadId)) {
+                    candidates.Add(remap.CandidateLoadId);
+                    continue;
+                }
                 return ActionResult.Failure("Can't remap load " + remap.OrphanLoadId.ToString(CultureInfo.InvariantCulture) +
                     " to " + remap.CandidateLoadId.ToString(CultureInfo.InvariantCulture) + ".");
             }

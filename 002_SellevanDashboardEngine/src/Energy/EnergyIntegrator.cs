@@ -25,6 +25,9 @@ namespace Sellevan.Dashboard.Engine.Energy
             if (rows == null || sessions == null || to <= from)
                 return pieces;
             List<TRow> ordered = rows.OrderBy(utcOf).ToList();
+            // Floor advances past time already covered, so overlapping sessions do not yield the
+            // same time twice, as in Coverage.
+            DateTime floor = from;
             foreach (RecordingSession session in sessions.OrderBy(s => s.StartUtc))
             {
                 if (session.EndUtc <= from || session.StartUtc >= to)
@@ -45,11 +48,12 @@ namespace Sellevan.Dashboard.Engine.Energy
                     DateTime end = i + 1 < inSession.Count ? utcOf(inSession[i + 1]) : session.EndUtc;
                     // Clipping to both the query window and the session keeps pieces inside known,
                     // requested time; zero-length results are dropped.
-                    DateTime winStart = Max(start, from, session.StartUtc);
+                    DateTime winStart = Max(start, floor, session.StartUtc);
                     DateTime winEnd = Min(end, to, session.EndUtc);
                     if (winEnd > winStart)
                         pieces.Add(new StatePiece<TState>(winStart, winEnd, stateOf(row)));
                 }
+                floor = Max(floor, session.EndUtc);
             }
             return pieces;
         }

@@ -113,12 +113,12 @@ namespace Sellevan.Dashboard.Engine.Lifecycle
                         ? remaining : TimeSpan.FromMilliseconds(50));
                 }
                 // Built under the lock so finished, unfinished and error lists agree with each
-                // other; duplicate step names make ToDictionary throw when both carry errors.
+                // other; failed steps that share a name share one entry, their errors joined.
                 return new ShutdownResult(
                     _steps.Where(s => s.Done).Select(s => s.Name).ToList(),
                     _steps.Where(s => !s.Done).Select(s => s.Name).ToList(),
-                    _steps.Where(s => s.Done && s.Error != null)
-                        .ToDictionary(s => s.Name, s => s.Error),
+                    _steps.Where(s => s.Done && s.Error != null).GroupBy(s => s.Name)
+                        .ToDictionary(g => g.Key, g => string.Join("; ", g.Select(s => s.Error))),
                     _elapsed());
             }
         }

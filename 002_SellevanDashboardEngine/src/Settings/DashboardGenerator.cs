@@ -80,7 +80,6 @@ namespace Sellevan.Dashboard.Engine.Settings
             dashboard.Id = DashboardsPolicy.NewId(dashboard.Name, taken);
             taken.Add(dashboard.Id);
             document.Dashboards.Add(dashboard);
-            document.RetiredIds.Add(dashboard.Id);
         }
 
         private static SavedDashboard Home(IList<Room> withDevices)
