@@ -261,8 +261,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 			lock (_gate)
 			{
 				settings = DashboardSettingsPolicy.WithDashboards(settings, _dashboardSettings.Dashboards);
-				stored = _store.SaveSetting("dashboard-settings",
-					JsonConvert.SerializeObject(settings), DateTime.UtcNow);
+				stored = PersistSettings(settings, DateTime.UtcNow);
 				// Applied in memory even when the database save failed. The reply below says they will
 				// not survive a restart.
 				_dashboardSettings = settings;
