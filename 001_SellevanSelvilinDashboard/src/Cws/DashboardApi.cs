@@ -274,7 +274,7 @@ namespace Sellevan.Selvilin.Dashboard.Cws
                 int days = 7;
                 string daysText;
                 if (ParseQuery(request.Url).TryGetValue("days", out daysText) && daysText.Length > 0
-                    && !(int.TryParse(daysText, NumberStyles.Integer, CultureInfo.InvariantCulture, out days) && days >= 1 && days <= 30))
+                    && !(int.TryParse(daysText, NumberStyles.Integer, CultureInfo.InvariantCulture, out days) && days >= 1 && days <= LeftOnDetector.MaxDays))
                 {
                     Respond(response, DashboardReply.BadRequest("'days' must be a whole number from 1 to 30."));
                     return;
@@ -647,7 +647,7 @@ namespace Sellevan.Selvilin.Dashboard.Cws
 
             response.SetStatusCode(reply.HttpStatus);
             response.SetContentType("application/json");
-            response.SetContent(JsonConvert.SerializeObject(new { Status = reply.Status, Data = (object)reply.Data }));
+            response.SetContent(JsonConvert.SerializeObject(new { Status = reply.Status, Data = reply.Data }));
         }
 
         /// <summary>The query string's parameters, keys and values decoded.</summary>

@@ -355,9 +355,9 @@ namespace Sellevan.Selvilin.Dashboard.House
         {
             switch (sensor.PresenceState)
             {
-                case PyngPresence.Occupied: return "Occupied";
-                case PyngPresence.Vacant: return "Vacant";
-                case PyngPresence.Unavailable: return "Unavailable";
+                case PyngPresence.Occupied: return OccupancySensor.Occupied;
+                case PyngPresence.Vacant: return OccupancySensor.Vacant;
+                case PyngPresence.Unavailable: return OccupancySensor.Unavailable;
                 default:
                     // Any enum value besides the three handled falls back to the raw presence
                     // text, which is passed on untrimmed. Blank text becomes "Unknown".

@@ -8,8 +8,7 @@ namespace Sellevan.Selvilin.Dashboard.Licensing
     public class CrestronConsoleLog : ILog, IDisposable
     {
         private const string Prefix = "[Dashboard] ";
-        private static readonly System.Text.RegularExpressions.Regex TemplateToken =
-            new System.Text.RegularExpressions.Regex(@"\{[^{}]+\}", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly Regex TemplateToken = new Regex(@"\{[^{}]+\}", RegexOptions.Compiled);
 
         public LogEventLevel LogLevel { get; set; } = LogEventLevel.Info;
 

@@ -53,7 +53,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 
 		private readonly HouseStateStore _house = new HouseStateStore(() => DateTime.UtcNow);
 		private readonly ConsoleRunner _console = new ConsoleRunner();
-		private AlertEngine _alerts = new AlertEngine(null, 500);
+		private AlertEngine _alerts = new AlertEngine(null, AlertHistoryCap);
 		// Replaced as a whole, never mutated.
 		private DashboardSettings _dashboardSettings = DashboardSettingsPolicy.Defaults();
 		private readonly PinGate _pinGate = new PinGate();
@@ -204,7 +204,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 			if (!check.Ok) { return ActionResult.Failure(check.Message); }
 
 			AlertSettings settings = AlertSettingsPolicy.Merge(incoming);
-			bool stored = _store.SaveSetting("alert-settings",
+			bool stored = _store.SaveSetting(DashboardStore.AlertSettingsKey,
 				JsonConvert.SerializeObject(settings), DateTime.UtcNow);
 			// Applied even when storing failed, matching the warning in the reply.
 			_alerts.ApplySettings(settings);   // applied now as well as stored
@@ -417,10 +417,10 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 		/// <summary>Fills the parts of the answer this driver owns; the handlers fill the rest.</summary>
 		public void FillStatus(DriverStatus status)
 		{
-			HousePoller watcher = _poller;   // the timer may cut it loose between read and call
+			HousePoller poller = _poller;   // the timer may cut it loose between read and call
 			ApiState api = _house.GetApiState();
 			// Before the poller exists, the token flag comes from the last API state instead.
-			status.TokenFound = watcher != null ? watcher.TokenFound : api.TokenFound;
+			status.TokenFound = poller != null ? poller.TokenFound : api.TokenFound;
 			status.ApiReachable = api.Reachable;
 			status.ApiError = api.Error;
 			status.LastPollUtc = IsoUtc.Format(api.LastPollUtc);
@@ -432,20 +432,20 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 		public TroubleshootProbe BuildProbe()
 		{
 			TroubleshootProbe probe = new TroubleshootProbe();
-			HousePoller watcher = _poller;
+			HousePoller poller = _poller;
 			SystemMonitor monitor = _monitor;
 
-			if (watcher != null)
+			if (poller != null)
 			{
-				probe.TokenFound = watcher.TokenFound;
-				probe.TokenError = watcher.TokenError;
-				probe.ApiReachable = watcher.ApiReachable;
-				probe.ApiError = watcher.ApiError;
-				probe.ApiLoginOk = watcher.LoginOk;
-				probe.ApiLoginError = watcher.LoginError;
-				probe.FailingEndpoints = watcher.GetFailingEndpoints();
-				probe.PollGroups.AddRange(watcher.Scheduler.GetStatus());
-				probe.PollingStartedUtc = watcher.StartedUtc;
+				probe.TokenFound = poller.TokenFound;
+				probe.TokenError = poller.TokenError;
+				probe.ApiReachable = poller.ApiReachable;
+				probe.ApiError = poller.ApiError;
+				probe.ApiLoginOk = poller.LoginOk;
+				probe.ApiLoginError = poller.LoginError;
+				probe.FailingEndpoints = poller.GetFailingEndpoints();
+				probe.PollGroups.AddRange(poller.Scheduler.GetStatus());
+				probe.PollingStartedUtc = poller.StartedUtc;
 			}
 			else
 			{
@@ -557,9 +557,9 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 				try
 				{
 					DateTime now = DateTime.UtcNow;
-					SystemMonitor watcher = _monitor;   // the timer may cut it loose between read and call
+					SystemMonitor monitor = _monitor;   // the timer may cut it loose between read and call
 					AlertEvaluation result = _alerts.Evaluate(_house.GetSnapshot(),
-						watcher == null ? null : watcher.GetStatus(), _house.GetApiState(), now);
+						monitor == null ? null : monitor.GetStatus(), _house.GetApiState(), now);
 					// Counts are written to the house store on every evaluation, even when nothing
 					// was raised or cleared.
 					_house.SetAlertCounts(result.ActiveCount, result.CriticalCount);
@@ -628,8 +628,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 			// The wait is measured from a fresh clock reading, so time spent flushing or
 			// maintaining shortens it. It can come out zero or negative when a run overruns the
 			// next due time.
-			TimeSpan wait = (_nextFlushUtc < _nextMaintenanceUtc ? _nextFlushUtc : _nextMaintenanceUtc) - DateTime.UtcNow;
-			return wait;
+			return (_nextFlushUtc < _nextMaintenanceUtc ? _nextFlushUtc : _nextMaintenanceUtc) - DateTime.UtcNow;
 		}
 
 		/// <summary>
@@ -653,7 +652,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 		[SuppressMessage("Design", "CA1031:Do not catch general exception types", Justification = "Unreadable stored settings are reported; the shipped defaults apply so the driver can still start.")]
 		private DashboardSettings LoadDashboardSettings()
 		{
-			string stored = _store.LoadSetting("dashboard-settings");
+			string stored = _store.LoadSetting(DashboardStore.DashboardSettingsKey);
 			// An empty row is treated like a missing one.
 			if (string.IsNullOrEmpty(stored)) { return DashboardSettingsPolicy.Defaults(); }
 
@@ -674,7 +673,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 		[SuppressMessage("Design", "CA1031:Do not catch general exception types", Justification = "Unreadable stored settings are reported; the shipped defaults apply so the driver can still start.")]
 		private AlertSettings LoadSettings()
 		{
-			string stored = _store.LoadSetting("alert-settings");
+			string stored = _store.LoadSetting(DashboardStore.AlertSettingsKey);
 			// An empty row is treated like a missing one.
 			if (string.IsNullOrEmpty(stored)) { return AlertSettingsPolicy.Defaults(); }
 
@@ -758,7 +757,6 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 
 			DashboardsSaveResult validated;
 			DashboardsDocument applied;
-			DashboardSettings settings;
 			bool stored;
 			lock (_gate)
 			{
@@ -767,11 +765,10 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 				validated = DashboardsPolicy.Apply(_dashboardSettings.Dashboards, update);
 				if (!validated.Ok) { return ActionResult.Failure(validated.Message); }
 				_dashboardSettings = DashboardSettingsPolicy.WithDashboards(_dashboardSettings, validated.Document);
-				settings = _dashboardSettings;
 				applied = validated.Document;
 				// Stored under the same hold, so an older document never overwrites a newer one.
 				// The in-memory change stands whether or not this store succeeds.
-				stored = PersistSettings(settings, now);
+				stored = PersistSettings(_dashboardSettings, now);
 			}
 			Record("Dashboards saved (" + applied.Dashboards.Count + " saved, version " + applied.Version + ")", null);
 
@@ -827,7 +824,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 			// cannot be checked against the new one.
 			_pinGate.DropToken();   // a token for the old (or removed) PIN stops working
 
-			bool stored = _store.SaveSetting("dashboards-pin",
+			bool stored = _store.SaveSetting(DashboardStore.DashboardsPinKey,
 				applied.Record == null ? "" : JsonConvert.SerializeObject(applied.Record), now);
 
 			Record(applied.Cleared ? "Dashboard editing PIN removed" : "Dashboard editing PIN set", null);
@@ -884,7 +881,6 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 			// Generated outside the gate, from the snapshot.
 			DashboardsDocument generated = DashboardGenerator.Generate(house);
 
-			DashboardSettings settings;
 			lock (_gate)
 			{
 				DashboardsDocument existing = _dashboardSettings.Dashboards;
@@ -893,8 +889,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 				if (!NeedsGenerating(existing)) { return existing; }   // a save beat this to the gate
 				_dashboardSettings = DashboardSettingsPolicy.WithDashboards(_dashboardSettings, generated);
 				_dashboardsChecked = true;
-				settings = _dashboardSettings;
-				PersistSettings(settings, DateTime.UtcNow);
+				PersistSettings(_dashboardSettings, DateTime.UtcNow);
 			}
 
 			Record("Dashboards generated from the house (" + generated.Dashboards.Count + " saved)", null);
@@ -937,7 +932,6 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 			if (house.Rooms == null || house.Rooms.Count == 0) { return; }
 
 			DashboardRepairResult repair;
-			DashboardSettings settings;
 			lock (_gate)
 			{
 				if (_dashboardsRepaired) { return; }
@@ -948,10 +942,9 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 				if (!repair.Changed) { return; }
 
 				_dashboardSettings = DashboardSettingsPolicy.WithDashboards(_dashboardSettings, repair.Document);
-				settings = _dashboardSettings;
 				// The result is not checked. On a failed store, the repaired document stays in memory
 				// for this run only.
-				PersistSettings(settings, DateTime.UtcNow);
+				PersistSettings(_dashboardSettings, DateTime.UtcNow);
 			}
 
 			string message = "Removed " + string.Join(", ", repair.Removed.ToArray())
@@ -963,7 +956,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 		/// <remarks>One setting row holding the whole document.</remarks>
 		private bool PersistSettings(DashboardSettings settings, DateTime nowUtc)
 		{
-			return _store.SaveSetting("dashboard-settings",
+			return _store.SaveSetting(DashboardStore.DashboardSettingsKey,
 				JsonConvert.SerializeObject(settings), nowUtc);
 		}
 
@@ -972,7 +965,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 		[SuppressMessage("Design", "CA1031:Do not catch general exception types", Justification = "Unreadable stored PIN data is reported; editing opens rather than being locked by a corrupt row.")]
 		private PinRecord LoadPinRecord()
 		{
-			string stored = _store.LoadSetting("dashboards-pin");
+			string stored = _store.LoadSetting(DashboardStore.DashboardsPinKey);
 			// A missing or empty row means no PIN, so editing is open.
 			if (string.IsNullOrEmpty(stored)) { return null; }
 			try

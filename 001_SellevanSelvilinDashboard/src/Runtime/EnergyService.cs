@@ -360,7 +360,7 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
         public LeftOnReport LeftOn(int days, RoomScope scope, DateTime nowUtc)
         {
             // The look-back is clamped to 1–30 days.
-            var fromUtc = nowUtc.AddDays(-Math.Max(1, Math.Min(30, days)));
+            var fromUtc = nowUtc.AddDays(-Math.Max(1, Math.Min(LeftOnDetector.MaxDays, days)));
 
             // Read back two further days, plus the seed look-back.
             var seedFrom = fromUtc.AddDays(-2) - EnergyRetention.SeedLookback;
@@ -440,10 +440,9 @@ namespace Sellevan.Selvilin.Dashboard.Runtime
 
         private bool SaveCatalogue()
         {
-            string json;
             lock (_gate)
             {
-                json = JsonConvert.SerializeObject(_catalogue.Document);
+                string json = JsonConvert.SerializeObject(_catalogue.Document);
                 // Written under the gate too, so an older copy never overwrites a newer one. The
                 // write time is the wall clock at saving, not the poll's `nowUtc`. The store's
                 // result is what callers use to warn about non-persistence.
