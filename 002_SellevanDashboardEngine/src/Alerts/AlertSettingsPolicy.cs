@@ -38,9 +38,9 @@ namespace Sellevan.Dashboard.Engine.Alerts
         /// <summary>
         /// Every catalog rule at its default, in catalog order, as a new object on each call.
         /// </summary>
-        public static Sellevan.Dashboard.Engine.Contract.AlertSettings Defaults()
+        public static AlertSettings Defaults()
         {
-            return new Sellevan.Dashboard.Engine.Contract.AlertSettings
+            return new AlertSettings
             {
                 Rules = AlertRuleCatalog.Rules.Select(DefaultFor).ToList(),
             };
@@ -49,7 +49,7 @@ namespace Sellevan.Dashboard.Engine.Alerts
         /// Validation of what arrived. Says what is wrong, not just no.
         ///
         /// Unknown rules are rejected rather than ignored.
-        public static SettingsValidationResult Validate(Sellevan.Dashboard.Engine.Contract.AlertSettings settings)
+        public static SettingsValidationResult Validate(AlertSettings settings)
         {
             if (settings == null) return SettingsValidationResult.Invalid("No alert settings were sent.");
             if (settings.Rules == null) return SettingsValidationResult.Invalid("The alert settings have no Rules list.");
@@ -102,7 +102,7 @@ namespace Sellevan.Dashboard.Engine.Alerts
         ///
         /// Unknown rule ids are dropped here (Validate is the place that
         /// reports them).
-        public static Sellevan.Dashboard.Engine.Contract.AlertSettings Merge(Sellevan.Dashboard.Engine.Contract.AlertSettings partial)
+        public static AlertSettings Merge(AlertSettings partial)
         {
             // When a RuleId repeats, the first entry wins. Null entries and null ids are skipped.
             var supplied = new Dictionary<string, AlertRuleSetting>(StringComparer.Ordinal);
@@ -117,7 +117,7 @@ namespace Sellevan.Dashboard.Engine.Alerts
                 }
             }
 
-            var result = new Sellevan.Dashboard.Engine.Contract.AlertSettings();
+            var result = new AlertSettings();
             // The output follows catalog order and holds exactly one entry per catalog rule,
             // whatever order the input had.
             foreach (var definition in AlertRuleCatalog.Rules)

@@ -175,8 +175,7 @@ namespace Sellevan.Dashboard.Engine.Contract
         public string SubType { get; set; }
 
         /// <summary>
-        /// Level and LevelPercent are separate fields; the shown code does not say how one relates
-        /// to the other.
+        /// The raw 0-65535 level; LevelPercent is the same level as a whole percent.
         /// </summary>
         public int Level { get; set; }
 

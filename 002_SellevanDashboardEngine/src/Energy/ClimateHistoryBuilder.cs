@@ -52,14 +52,14 @@ namespace Sellevan.Dashboard.Engine.Energy {
                 .GroupBy(r => r.Id)
                 .ToDictionary(g => g.Key, g => g.First().Name);
 
-            var window_ = (samples ?? Enumerable.Empty<ClimateSample>())
+            var inWindow = (samples ?? Enumerable.Empty<ClimateSample>())
                 .Where(s => s.Utc >= from && s.Utc <= now)
                 .ToList();
 
             // The ids come from both the samples and the known thermostats. A known thermostat
             // with no samples still gets an empty series, and a thermostat that recorded but is
             // not known still appears.
-            foreach (var id in window_.Select(s => s.ThermostatId)
+            foreach (var id in inWindow.Select(s => s.ThermostatId)
                 .Concat(thermostatById.Keys).Distinct().OrderBy(i => i))
             {
                 Thermostat meta;
@@ -82,7 +82,7 @@ namespace Sellevan.Dashboard.Engine.Energy {
                 };
 
                 // Oldest first: a line chart reads left to right.
-                var mine = window_.Where(s => s.ThermostatId == id).OrderBy(s => s.Utc).ToList();
+                var mine = inWindow.Where(s => s.ThermostatId == id).OrderBy(s => s.Utc).ToList();
 
                 if (range == "24h")
                 {

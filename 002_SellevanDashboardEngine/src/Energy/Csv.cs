@@ -115,9 +115,9 @@ namespace Sellevan.Dashboard.Engine.Energy
             // apostrophe.
             if (text != null && text.Length > 1 && text[0] == '\'')
             {
-                char second = text.TrimStart('\'').FirstOrDefault();
-                if (second == '=' || second == '+' || second == '@'
-                    || second == '\t' || second == '\r')
+                char first = text.TrimStart('\'').FirstOrDefault();
+                if (first == '=' || first == '+' || first == '@'
+                    || first == '\t' || first == '\r')
                 {
                     return text.Substring(1);
                 }

@@ -337,7 +337,7 @@ namespace Sellevan.Dashboard.Engine.Energy {
                     else {
                         double value;
                         if (double.TryParse(wattsText, NumberStyles.Float, CultureInfo.InvariantCulture, out value) && CheckWatts(value) == null) watts = value;
-                        else { result.Unmatched.Add(where + "watts '" + wattsText + "' must be a whole number from 0 to 5000 (" + RoomAndName(load) + ")"); continue; }
+                        else { result.Unmatched.Add(where + "watts '" + wattsText + "' must be a whole number from 0 to " + MaxWatts.ToString("0", CultureInfo.InvariantCulture) + " (" + RoomAndName(load) + ")"); continue; }
                     }
                 }
                 string loadType = load.LoadType;

@@ -88,7 +88,7 @@ namespace Sellevan.Dashboard.Engine.Energy
                 LoadProfile profile = profileOf(group.Key) ?? new LoadProfile(false, null);
                 List<StatePiece<int>> levels = LevelPieces(group, sessions, from, to);
                 double[] wh = new double[boundaries.Count - 1];
-                double[] hours = new double[boundaries.Count - 1];
+                double[] seconds = new double[boundaries.Count - 1];
                 foreach (StatePiece<int> piece in levels.Where(p => p.State > 0))
                 {
                     // The search jumps straight to the piece's first bucket; the loop stops once a
@@ -99,15 +99,13 @@ namespace Sellevan.Dashboard.Engine.Energy
                         DateTime z = Min(piece.EndUtc, boundaries[b + 1]);
                         if (z <= a)
                             continue;
-                        // Despite the array name, this accumulates seconds, matching the lit time
-                        // in seconds that the result reports.
-                        hours[b] += (z - a).TotalSeconds;
+                        seconds[b] += (z - a).TotalSeconds;
                         wh[b] += WattHours(profile, piece.State, a, z);
                     }
                 }
                 for (int b = 0; b < wh.Length; b++)
-                    if (wh[b] > 0 || hours[b] > 0)
-                        buckets.Add(new LoadPeriodEnergy(boundaries[b], group.Key, wh[b], hours[b]));
+                    if (wh[b] > 0 || seconds[b] > 0)
+                        buckets.Add(new LoadPeriodEnergy(boundaries[b], group.Key, wh[b], seconds[b]));
             }
             return buckets;
         }

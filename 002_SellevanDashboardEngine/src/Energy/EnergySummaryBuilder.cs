@@ -69,11 +69,10 @@ namespace Sellevan.Dashboard.Engine.Energy
                 // kWh.
                 for (var hour = LocalTime.HourStart(from); hour < now; hour = hour.AddHours(1))
                 {
-                    var at = hour;
                     result.Series.Add(new EnergySeriesPoint
                     {
-                        StartUtc = IsoUtc.Format(at),
-                        Kwh = Kwh(rows.Where(r => r.StartUtc == at).Sum(r => r.WattHours) / 1000.0),
+                        StartUtc = IsoUtc.Format(hour),
+                        Kwh = Kwh(rows.Where(r => r.StartUtc == hour).Sum(r => r.WattHours) / 1000.0),
                     });
                 }
             }
@@ -109,8 +108,8 @@ namespace Sellevan.Dashboard.Engine.Energy
                 .Select(g => new RoomEnergy
                 {
                     RoomId = g.Key,
-                    RoomName = scope.IsFiltered && g.Key == 1001
-                        ? scope.NameOf(1001) ?? "Whole House"
+                    RoomName = scope.IsFiltered && g.Key == Room.WholeHouseId
+                        ? scope.NameOf(Room.WholeHouseId) ?? "Whole House"
                         : g.Where(l => l.Load != null && l.Load.RoomId == g.Key)
                               .Select(l => l.Load.RoomName).FirstOrDefault(n => n != null)
                           ?? scope.NameOf(g.Key),

@@ -46,12 +46,12 @@ namespace Sellevan.Dashboard.Engine.Energy {
             lines.Add(Csv.Line("Start", "StartUtc", "LoadId", "Room", "Name", "Kwh", "OnHours"));
 
             // Today stays hourly; longer ranges fold to local days.
-            IEnumerable<Tuple<DateTime, string, int, double, double>> lookback;
+            IEnumerable<Tuple<DateTime, string, int, double, double>> grouped;
             if (range == "today")
             {
                 // Buckets with the same start and load are summed, so a load that has more than
                 // one record in one hour exports as a single row.
-                lookback = periods.GroupBy(r => new { Start = r.StartUtc, r.LoadId })
+                grouped = periods.GroupBy(r => new { Start = r.StartUtc, r.LoadId })
                     .Select(g => Tuple.Create(g.Key.Start,
                         clock.ToLocal(g.Key.Start).ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
                         g.Key.LoadId, g.Sum(r => r.WattHours), g.Sum(r => r.OnSeconds)));
@@ -60,14 +60,14 @@ namespace Sellevan.Dashboard.Engine.Energy {
             {
                 // Each bucket is folded into the local day of its start hour. The row's UTC column
                 // is that local day's midnight in UTC.
-                lookback = periods.GroupBy(r => new { Day = clock.LocalDate(r.StartUtc), r.LoadId })
+                grouped = periods.GroupBy(r => new { Day = clock.LocalDate(r.StartUtc), r.LoadId })
                     .Select(g => Tuple.Create(clock.DayStartUtc(g.Key.Day),
                         g.Key.Day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                         g.Key.LoadId, g.Sum(r => r.WattHours), g.Sum(r => r.OnSeconds)));
             }
 
             // Rows are ordered by time and then by load id, so each period's loads sit together.
-            foreach (var row in lookback.OrderBy(r => r.Item1).ThenBy(r => r.Item3))
+            foreach (var row in grouped.OrderBy(r => r.Item1).ThenBy(r => r.Item3))
             {
                 var load = catalogue == null ? null : catalogue.Find(row.Item3);
                 lines.Add(Csv.Line(

@@ -14,7 +14,7 @@ namespace Sellevan.Dashboard.Engine.Energy
         public const int OvernightFromHour = 1;
         public const int OvernightToHour = 5;
         /// <summary>
-        /// Not referenced in the code shown here.
+        /// The longest look-back a report may ask for, in days.
         /// </summary>
         public const int MaxDays = 30;
         /// <summary>
@@ -56,7 +56,7 @@ namespace Sellevan.Dashboard.Engine.Energy
                     // The whole 01:00 to 05:00 local window must be covered; merely touching it
                     // does not count.
                     if (!CoversAnyNight(span, clock)) continue;
-                    items.Add(Item(group.Key, record, "overnight",
+                    items.Add(Item(group.Key, record, LeftOnKinds.Overnight,
                                    span.Item1, span.Item2, openSessionEndUtc, pieces, profile));
                 }
 
@@ -74,7 +74,7 @@ namespace Sellevan.Dashboard.Engine.Energy
                         // Checked after merging, so adjoining short overlaps can add up to the
                         // minimum.
                         if (overlap.Item2 - overlap.Item1 < MinimumVacant) continue;
-                        items.Add(Item(group.Key, record, "vacant-room",
+                        items.Add(Item(group.Key, record, LeftOnKinds.VacantRoom,
                                        overlap.Item1, overlap.Item2, openSessionEndUtc, pieces, profile));
                     }
                 }
@@ -117,7 +117,7 @@ namespace Sellevan.Dashboard.Engine.Energy
             {
                 var pieces = EnergyIntegrator.Pieces(sensor, r => r.Utc, r => r.Presence != null,
                                                      r => r.Presence, sessions, from, to);
-                var sensorVacant = Merge(pieces.Where(p => p.State == "Vacant")
+                var sensorVacant = Merge(pieces.Where(p => p.State == OccupancySensor.Vacant)
                                                .Select(p => Tuple.Create(p.StartUtc, p.EndUtc)));
                 // Intersecting every sensor keeps only times when all of them report vacant; one
                 // occupied sensor clears the room.
@@ -133,9 +133,9 @@ namespace Sellevan.Dashboard.Engine.Energy
             // Only the part of each on piece inside the reported stretch is counted.
             var wattHours = pieces.Sum(p =>
             {
-                var piece = EnergyIntegrator.Max(p.StartUtc, start);
+                var pieceStart = EnergyIntegrator.Max(p.StartUtc, start);
                 var pieceEnd = EnergyIntegrator.Min(p.EndUtc, end);
-                return pieceEnd > piece ? EnergyIntegrator.WattHours(profile, p.State, piece, pieceEnd) : 0;
+                return pieceEnd > pieceStart ? EnergyIntegrator.WattHours(profile, p.State, pieceStart, pieceEnd) : 0;
             });
             return new LeftOnItem
             {

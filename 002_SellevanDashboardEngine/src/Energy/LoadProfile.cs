@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Sellevan.Dashboard.Engine.State;
 
 namespace Sellevan.Dashboard.Engine.Energy
 {
@@ -50,7 +51,7 @@ namespace Sellevan.Dashboard.Engine.Energy
                 return 0;
             // Levels above 65535 are clamped, so a dimmer never draws more than its declared
             // watts; for example level 32768 at 60 W gives about 30 W.
-            return IsSwitch ? watts : watts * Math.Min(level, 65535) / 65535.0;
+            return IsSwitch ? watts : watts * Math.Min(level, Conversions.MaxRawLevel) / Conversions.MaxRawLevel;
         }
     }
 }

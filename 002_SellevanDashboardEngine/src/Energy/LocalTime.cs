@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Sellevan.Dashboard.Engine.Contract;
 
@@ -202,18 +204,18 @@ namespace Sellevan.Dashboard.Engine.Energy
         /// This is the unfiltered scope, shared by every request with no room selection. Its sets
         /// are empty and are never consulted, because IsFiltered is false.
         /// </summary>
-        public static readonly RoomScope Everything = new RoomScope(false, new System.Collections.Generic.HashSet<int>(),
-            new System.Collections.Generic.HashSet<int>(), new System.Collections.Generic.HashSet<int>(),
-            new System.Collections.Generic.Dictionary<int, string>());
+        public static readonly RoomScope Everything = new RoomScope(false, new HashSet<int>(),
+            new HashSet<int>(), new HashSet<int>(),
+            new Dictionary<int, string>());
 
-        readonly System.Collections.Generic.HashSet<int> _explicit;
-        readonly System.Collections.Generic.HashSet<int> _known;
-        readonly System.Collections.Generic.HashSet<int> _hidden;
-        readonly System.Collections.Generic.Dictionary<int, string> _names;
+        readonly HashSet<int> _explicit;
+        readonly HashSet<int> _known;
+        readonly HashSet<int> _hidden;
+        readonly Dictionary<int, string> _names;
 
-        RoomScope(bool filtered, System.Collections.Generic.HashSet<int> explicitIds,
-            System.Collections.Generic.HashSet<int> known, System.Collections.Generic.HashSet<int> hidden,
-            System.Collections.Generic.Dictionary<int, string> names)
+        RoomScope(bool filtered, HashSet<int> explicitIds,
+            HashSet<int> known, HashSet<int> hidden,
+            Dictionary<int, string> names)
         {
             IsFiltered = filtered; _explicit = explicitIds; _known = known; _hidden = hidden; _names = names;
         }
@@ -221,32 +223,32 @@ namespace Sellevan.Dashboard.Engine.Energy
         public bool IsFiltered { get; private set; }
 
         /// <summary>The chosen ids (current rooms and the unfiled bucket), in order.</summary>
-        public System.Collections.Generic.IReadOnlyList<int> RoomIds
+        public IReadOnlyList<int> RoomIds
         {
             // A fresh sorted copy is returned each time, so callers cannot change the scope.
-            get { return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(_explicit, (int i) => i)); }
+            get { return _explicit.OrderBy(i => i).ToList(); }
         }
 
         /// <summary>
         /// A scope over the current room list. requested null = every room (and every
         /// future room, including ones not cached yet).
         /// </summary>
-        public static RoomScope Create(System.Collections.Generic.IEnumerable<int> requested,
-            System.Collections.Generic.IEnumerable<Sellevan.Dashboard.Engine.Contract.Room> currentRooms)
+        public static RoomScope Create(IEnumerable<int> requested,
+            IEnumerable<Room> currentRooms)
         {
             if (requested == null) return Everything;
             // Null rooms are skipped, and the first room with a given id wins, so ToDictionary
             // cannot throw on a duplicate id.
-            var rooms = (currentRooms ?? System.Linq.Enumerable.Empty<Sellevan.Dashboard.Engine.Contract.Room>())
+            var rooms = (currentRooms ?? Enumerable.Empty<Room>())
                 .Where(r => r != null).GroupBy(r => r.Id).Select(g => g.First()).ToList();
-            var known = new System.Collections.Generic.HashSet<int>(rooms.Select(r => r.Id));
-            var hidden = new System.Collections.Generic.HashSet<int>(
-                rooms.Where(r => Sellevan.Dashboard.Engine.Contract.Room.IsHiddenName(r.Name)).Select(r => r.Id));
+            var known = new HashSet<int>(rooms.Select(r => r.Id));
+            var hidden = new HashSet<int>(
+                rooms.Where(r => Room.IsHiddenName(r.Name)).Select(r => r.Id));
             var names = rooms.ToDictionary(r => r.Id, r => r.Name);
             // Requested ids are kept only when the room is known or the id is the bucket 1001.
             // Unknown requested ids are dropped silently.
-            var picked = new System.Collections.Generic.HashSet<int>(
-                requested.Where(id => id == 1001 || known.Contains(id)));
+            var picked = new HashSet<int>(
+                requested.Where(id => id == Room.WholeHouseId || known.Contains(id)));
             // An empty pick still gives a filtered scope, which includes nothing.
             return new RoomScope(true, picked, known, hidden, names);
         }
@@ -255,7 +257,7 @@ namespace Sellevan.Dashboard.Engine.Energy
         /// Parses "rooms" query text: null or blank = everything (ids stay null); otherwise
         /// comma-separated whole ids, empty entries skipped and duplicates dropped.
         /// </summary>
-        public static bool TryParse(string text, out System.Collections.Generic.List<int> ids, out string error)
+        public static bool TryParse(string text, out List<int> ids, out string error)
         {
             ids = null;
             error = null;
@@ -267,7 +269,7 @@ namespace Sellevan.Dashboard.Engine.Energy
                 error = "'rooms' is too long.";
                 return false;
             }
-            var parsed = new System.Collections.Generic.List<int>();
+            var parsed = new List<int>();
             foreach (string part in text.Split(','))
             {
                 string t = part.Trim();
@@ -275,8 +277,8 @@ namespace Sellevan.Dashboard.Engine.Energy
                 int n;
                 // NumberStyles.None rejects signs, spaces inside a number and separators, so "-3"
                 // and "1 2" fail.
-                if (!int.TryParse(t, System.Globalization.NumberStyles.None,
-                    System.Globalization.CultureInfo.InvariantCulture, out n))
+                if (!int.TryParse(t, NumberStyles.None,
+                    CultureInfo.InvariantCulture, out n))
                 {
                     error = "'rooms' must be comma-separated room ids (whole numbers).";
                     return false;
@@ -316,9 +318,9 @@ namespace Sellevan.Dashboard.Engine.Energy
             if (_explicit.Contains(roomId)) return roomId;
             // Only unchosen ids reach this point. A hidden room that was chosen explicitly was
             // already returned above, under its own id.
-            if (_explicit.Contains(1001) &&
+            if (_explicit.Contains(Room.WholeHouseId) &&
                 (roomId <= 0 || !_known.Contains(roomId) || _hidden.Contains(roomId)))
-                return 1001;
+                return Room.WholeHouseId;
             return null;
         }
 

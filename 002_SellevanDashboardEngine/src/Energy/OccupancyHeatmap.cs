@@ -120,8 +120,8 @@ namespace Sellevan.Dashboard.Engine.Energy {
                             .ToList();
 
                         bool? presence;
-                        if (readings.Any(s => s == "Occupied")) presence = true;
-                        else if (readings.All(s => s == "Vacant")) presence = false;
+                        if (readings.Any(s => s == OccupancySensor.Occupied)) presence = true;
+                        else if (readings.All(s => s == OccupancySensor.Vacant)) presence = false;
                         else { presence = null; }
 
                         if (!presence.HasValue) continue;

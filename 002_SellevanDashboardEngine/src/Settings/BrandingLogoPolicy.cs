@@ -27,9 +27,9 @@ public static class BrandingLogoPolicy
 
     public static readonly string[] MimeTypes =
     {
-        "image/png",
-        "image/jpeg",
-        "image/webp",
+        Png,
+        Jpeg,
+        WebP,
     };
 
     /// <summary>

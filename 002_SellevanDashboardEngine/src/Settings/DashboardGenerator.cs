@@ -36,14 +36,14 @@ namespace Sellevan.Dashboard.Engine.Settings
             // room 1001, so room 1001 can gain a page from devices that sit in hidden rooms.
             var withDevices = rooms.Where(r => !hidden.Contains(r.Id) && Devices(devices, r.Id).Any).ToList();
 
-            var whole = Home(withDevices);
-            var attention = Installer();
+            var home = Home(withDevices);
+            var installer = Installer();
             // The home and installer pages are added first, ahead of every room page, and their
             // ids are then stored as the fixed dashboard ids.
-            Add(document, taken, whole);
-            Add(document, taken, attention);
-            document.HomeDashboardId = whole.Id;
-            document.InstallerDashboardId = attention.Id;
+            Add(document, taken, home);
+            Add(document, taken, installer);
+            document.HomeDashboardId = home.Id;
+            document.InstallerDashboardId = installer.Id;
 
             // Room pages come all or nothing: 1 to 8 rooms with devices each get a page, and 9 or
             // more get none, while the home page still lists every one of them.
@@ -52,7 +52,7 @@ namespace Sellevan.Dashboard.Engine.Settings
                 foreach (var room in withDevices)
                 {
                     var page = RoomPage(room, Devices(devices, room.Id));
-                    if (page == null || document.Dashboards.Count >= 20) continue;
+                    if (page == null || document.Dashboards.Count >= DashboardsPolicy.MaxDashboards) continue;
                     Add(document, taken, page);
                 }
             }
@@ -67,7 +67,7 @@ namespace Sellevan.Dashboard.Engine.Settings
             {
                 // Room 1001 is never marked hidden, whatever its name, because Presence files
                 // hidden-room devices under it.
-                if (room != null && room.Id != 1001 && Room.IsHiddenName(room.Name))
+                if (room != null && room.Id != Room.WholeHouseId && Room.IsHiddenName(room.Name))
                     hidden.Add(room.Id);
             }
             return hidden;
@@ -89,7 +89,7 @@ namespace Sellevan.Dashboard.Engine.Settings
             {
                 // The check runs before each room card, so the page stops at 58 cards (summary
                 // plus 57 rooms) and the two cards added after the loop bring it to exactly 60.
-                if (cards.Count + 2 >= 60) break; // keep the two whole-home cards
+                if (cards.Count + 2 >= DashboardsPolicy.MaxCards) break; // keep the two whole-home cards
                 cards.Add(RoomCard(room, "room-" + room.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)));
             }
             cards.Add(Card("alerts", "alerts"));
@@ -136,7 +136,7 @@ namespace Sellevan.Dashboard.Engine.Settings
             {
                 // Devices in a hidden room are counted toward room 1001, which HiddenRoomIds never
                 // lists as hidden.
-                var key = hidden.Contains(roomId) ? 1001 : roomId;
+                var key = hidden.Contains(roomId) ? Room.WholeHouseId : roomId;
                 RoomDevices devices;
                 if (!map.TryGetValue(key, out devices)) { devices = new RoomDevices(); map[key] = devices; }
                 return devices;
@@ -175,8 +175,8 @@ namespace Sellevan.Dashboard.Engine.Settings
             if (trimmed.Length == 0) trimmed = "Room";
             // Cuts the name to 40 characters and trims again, so a cut landing after a space
             // yields fewer than 40. An empty or blank name becomes "Room".
-            return trimmed.Length <= 40
-                ? trimmed : trimmed.Substring(0, 40).Trim();
+            return trimmed.Length <= DashboardsPolicy.MaxNameLength
+                ? trimmed : trimmed.Substring(0, DashboardsPolicy.MaxNameLength).Trim();
         }
 
         // ---------------------------------------------------------------- layout

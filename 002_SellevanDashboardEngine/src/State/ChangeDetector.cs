@@ -180,10 +180,10 @@ namespace Sellevan.Dashboard.Engine.State
         /// <summary>Filters a general diff down to the light-level modifications.</summary>
         public static IEnumerable<EntityChange> OnlyLightLevels(IEnumerable<EntityChange> changes)
         {
-            // Matches on the literal kind "Light" and property "Level", so renaming either in the
+            // Matches on the literal kind "Light" and on LevelProperty, so renaming either in the
             // descriptor silently empties this filter.
             return (changes ?? Enumerable.Empty<EntityChange>()).Where(c =>
-                c.EntityKind == "Light" && c.Type == ChangeType.Modified && c.Property == "Level");
+                c.EntityKind == "Light" && c.Type == ChangeType.Modified && c.Property == EntityDescriptors.LevelProperty);
         }
 
         /// <summary>

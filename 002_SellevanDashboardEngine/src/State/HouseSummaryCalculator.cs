@@ -43,7 +43,7 @@ public static class HouseSummaryCalculator
             DoorsOpen = doors.Count(x => x.Open == true),
             LocksUnlocked = locks.Count(x => x.Locked == false),
             OccupiedRooms = occupancy
-                .Where(x => string.Equals(x.Presence, "Occupied", StringComparison.OrdinalIgnoreCase))
+                .Where(x => string.Equals(x.Presence, OccupancySensor.Occupied, StringComparison.OrdinalIgnoreCase))
                 .Select(x => x.RoomId)
                 .Distinct()
                 .Count(),

@@ -24,7 +24,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
             {
                 // Only the first summary line counts; a malformed idle value fails outright rather
                 // than trying a later line.
-                Match match = CpuLoadParser.Summary.Match(line);
+                Match match = Summary.Match(line);
                 if (!match.Success)
                 {
                     continue;
@@ -61,7 +61,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
 
             foreach (string line in ConsoleText.Lines(output))
             {
-                Match match = RamFreeParser.PercentLine.Match(line);
+                Match match = PercentLine.Match(line);
                 double asPercent;
                 // When a line repeats, the last occurrence wins for each of the three figures.
                 if (match.Success && ConsoleText.TryDouble(match.Groups["n"].Value, out asPercent))
@@ -69,14 +69,14 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
                     percent = asPercent;
                     continue;
                 }
-                match = RamFreeParser.TotalLine.Match(line);
+                match = TotalLine.Match(line);
                 long asBytes;
                 if (match.Success && ConsoleText.TryLong(match.Groups["n"].Value, out asBytes))
                 {
                     total = asBytes;
                     continue;
                 }
-                match = RamFreeParser.UsedLine.Match(line);
+                match = UsedLine.Match(line);
                 if (match.Success && ConsoleText.TryLong(match.Groups["n"].Value, out asBytes))
                 {
                     used = asBytes;
@@ -127,7 +127,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
         {
             foreach (string line in ConsoleText.Lines(output))
             {
-                Match match = UptimeParser.Running.Match(line);
+                Match match = Running.Match(line);
                 if (!match.Success)
                 {
                     continue;
@@ -225,7 +225,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
 
         public bool TryApply(string output, ISystemValues values)
         {
-            ErrLogCounts counts = ErrParser.Count(output);
+            ErrLogCounts counts = Count(output);
             if (counts == null)
             {
                 return false;
@@ -253,7 +253,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
         {
             foreach (string line in ConsoleText.Lines(output))
             {
-                Match match = SntpParser.State.Match(line);
+                Match match = State.Match(line);
                 if (!match.Success)
                 {
                     continue;

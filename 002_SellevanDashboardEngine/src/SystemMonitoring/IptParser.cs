@@ -36,7 +36,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
 
         public bool TryApply(string output, ISystemValues values)
         {
-            List<IptParser.Column> columns = null;
+            List<Column> columns = null;
             List<NetworkDevice> devices = new List<NetworkDevice>();
             foreach (string line in ConsoleText.Lines(output))
             {
@@ -51,7 +51,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
                     // Lines before the header are ignored, whatever they say.
                     if (HeaderStart.IsMatch(line))
                     {
-                        columns = IptParser.ReadHeader(line);
+                        columns = ReadHeader(line);
                         if (columns == null)
                         {
                             return false;
@@ -62,7 +62,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
 
                 // From the header on, every non-blank line must be a row; one unreadable row fails
                 // the whole output.
-                NetworkDevice device = IptParser.ReadRow(line, columns);
+                NetworkDevice device = ReadRow(line, columns);
                 if (device == null)
                 {
                     return false;
@@ -82,13 +82,13 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
             return true;
         }
 
-        private static List<IptParser.Column> ReadHeader(string line)
+        private static List<Column> ReadHeader(string line)
         {
             string[] names = new string[]
             {
                 CipId, TypeColumn, StatusColumn, DevIdColumn, PortColumn, AddressColumn, RoomColumn
             };
-            List<IptParser.Column> columns = new List<IptParser.Column>();
+            List<Column> columns = new List<Column>();
             int from = 0;
             foreach (string name in names)
             {
@@ -105,7 +105,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
                     }
                     return null;
                 }
-                columns.Add(new IptParser.Column { Name = name, Start = at, End = int.MaxValue });
+                columns.Add(new Column { Name = name, Start = at, End = int.MaxValue });
                 // The search resumes after the whole name just found.
                 from = at + name.Length;
             }
@@ -131,28 +131,28 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
             return columns;
         }
 
-        private static NetworkDevice ReadRow(string line, IList<IptParser.Column> columns)
+        private static NetworkDevice ReadRow(string line, IList<Column> columns)
         {
-            string ipId = IptParser.Cell(line, columns, CipId);
+            string ipId = Cell(line, columns, CipId);
             // An empty or non-hex IP ID marks the row unreadable; All is true on an empty string,
             // so the null check is what rejects a blank cell.
             if (ipId == null || !ipId.All(Uri.IsHexDigit))
             {
                 return null;
             }
-            string status = IptParser.Cell(line, columns, StatusColumn);
-            string address = IptParser.Cell(line, columns, AddressColumn);
-            string room = IptParser.Cell(line, columns, RoomColumn);
+            string status = Cell(line, columns, StatusColumn);
+            string address = Cell(line, columns, AddressColumn);
+            string room = Cell(line, columns, RoomColumn);
             int port;
             // A missing or non-numeric port leaves Port null rather than failing the row.
-            bool hasPort = int.TryParse(IptParser.Cell(line, columns, PortColumn), NumberStyles.Integer, CultureInfo.InvariantCulture, out port);
+            bool hasPort = int.TryParse(Cell(line, columns, PortColumn), NumberStyles.Integer, CultureInfo.InvariantCulture, out port);
             return new NetworkDevice
             {
                 IpId = ipId.ToUpperInvariant(),
-                Type = IptParser.Cell(line, columns, TypeColumn),
+                Type = Cell(line, columns, TypeColumn),
                 Status = status,
-                Online = IptParser.OnlineFrom(status),
-                DevId = IptParser.Cell(line, columns, DevIdColumn),
+                Online = OnlineFrom(status),
+                DevId = Cell(line, columns, DevIdColumn),
                 Port = hasPort ? new int?(port) : null,
                 IpAddress = address != null && Ipv4.IsMatch(address) ? address : null,
                 SiteName = address != null && !Ipv4.IsMatch(address) ? address : null,
@@ -176,10 +176,10 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
             return null;
         }
 
-        private static string Cell(string line, IList<IptParser.Column> columns, string name)
+        private static string Cell(string line, IList<Column> columns, string name)
         {
             // A column absent from the header, or a line too short to reach it, yields null.
-            IptParser.Column column = columns.FirstOrDefault(c => c.Name == name);
+            Column column = columns.FirstOrDefault(c => c.Name == name);
             if (column == null || column.Start >= line.Length)
             {
                 return null;

@@ -108,13 +108,13 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
             lock (_gate)
             {
                 // One clock reading serves both the freshness test and the new run's start time.
-                DateTime nowEarly = _utcNow();
+                DateTime now = _utcNow();
                 Kept kept;
                 // A kept result dated after now, as after the clock going back, is not served.
                 if (maxAge > TimeSpan.Zero
                     && _kept.TryGetValue(key, out kept)
-                    && nowEarly - kept.FinishedUtc < maxAge
-                    && nowEarly >= kept.FinishedUtc)
+                    && now - kept.FinishedUtc < maxAge
+                    && now >= kept.FinishedUtc)
                 {
                     return new SharedRunResult<T>(SharedRunOutcome.Cached, kept.Value, kept.StartedUtc, kept.FinishedUtc);
                 }
@@ -124,7 +124,7 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
                 existing = _running.TryGetValue(key, out joined);
                 if (!existing)
                 {
-                    joined = new Run { StartedUtc = nowEarly };
+                    joined = new Run { StartedUtc = now };
                     _running[key] = joined;
                 }
             }

@@ -102,9 +102,9 @@ namespace Sellevan.Dashboard.Engine.SystemMonitoring
                 return new SystemPoint
                 {
                     Utc = IsoUtc.Format(g.Key),
-                    CpuAvg = cpu.Count == 0 ? null : (double?)System.Math.Round(cpu.Average(), 1, MidpointRounding.AwayFromZero),
+                    CpuAvg = cpu.Count == 0 ? null : (double?)Math.Round(cpu.Average(), 1, MidpointRounding.AwayFromZero),
                     CpuMax = cpu.Count == 0 ? null : (double?)cpu.Max(),
-                    MemoryAvg = memory.Count == 0 ? null : (double?)System.Math.Round(memory.Average(), 1, MidpointRounding.AwayFromZero),
+                    MemoryAvg = memory.Count == 0 ? null : (double?)Math.Round(memory.Average(), 1, MidpointRounding.AwayFromZero),
                     MemoryMax = memory.Count == 0 ? null : (double?)memory.Max(),
                 };
             })
